@@ -45,9 +45,11 @@ namespace MyTrayApp
             catch (WaitHandleCannotBeOpenedException)
             {
                // Created owned and kept in a static field, so the name stays held for the life of
-               // the process.
-               m = new Mutex(true, mutexName);
+               // the process. If another instance created it since OpenExisting, this one exits.
+               bool createdNew;
+               m = new Mutex(true, mutexName, out createdNew);
                instanceMutex = m;
+               if (!createdNew) return true;
             }
 
             return false;
@@ -67,6 +69,7 @@ namespace MyTrayApp
                 // The checkmark reflects whether a Run entry under AppName exists. It isn't tied
                 // to this executable's path.
                 trayMenu.MenuItems[1].Checked = (rk.GetValue(AppName) != null);
+                rk.Close();
             }
                     
             trayIcon = new NotifyIcon();
@@ -109,6 +112,8 @@ namespace MyTrayApp
                 // remove startup
                 rk.DeleteValue(AppName, false);
             }
+
+            rk.Close();
         }
 
         private void trayIcon_Click(object sender, EventArgs e)
@@ -167,37 +172,46 @@ namespace MyTrayApp
                 bitmap.Save(tempPath, ImageFormat.Png);
 
                 // create web client for uploading
-                using (WebClient client = new WebClient())
+                try
                 {
-                    // Upload
-                    byte[] returnBytes = client.UploadFile(string.Format("{0}/Upload.ashx?what=file&ver={1}", uploadHost, uploadVersionNumber), tempPath);
-
-                    // convert bytes to string
-                    string returnString = System.Text.Encoding.ASCII.GetString(returnBytes);
-                    // Checked on the raw response before it is reduced to the url value. A match
-                    // adds the "-upgrade" suffix to the opened link.
-                    bool newVersionRequired = returnString.Contains("upgrade");
-                    // Double quotes are turned into single quotes so the marker matches either
-                    // quoting style. The extracted value is appended to uploadHost, so the service
-                    // is expected to return a path, e.g. "/i/abc". If the marker is absent, the
-                    // link is just the bare host.
-                    returnString = uploadHost + GetStringBetween(returnString.Replace("\"", "'"), "'url':'", "'");
-                    if (newVersionRequired) returnString += "-upgrade";
-
-                    // open link in browser
-                    Uri link;
-                    // Only a link with the same scheme, host and port as uploadHost and no user
-                    // info is handed to the shell. Other response text is never launched.
-                    if (IsUploadHostLink(returnString, out link))
+                    using (WebClient client = new WebClient())
                     {
-                        Process prc = new Process();
-                        prc.StartInfo.FileName = link.AbsoluteUri;
-                        prc.Start();
+                        // Upload
+                        byte[] returnBytes = client.UploadFile(string.Format("{0}/Upload.ashx?what=file&ver={1}", uploadHost, uploadVersionNumber), tempPath);
+
+                        // convert bytes to string
+                        string returnString = System.Text.Encoding.ASCII.GetString(returnBytes);
+                        // Checked on the raw response before it is reduced to the url value. A match
+                        // adds the "-upgrade" suffix to the opened link.
+                        bool newVersionRequired = returnString.Contains("upgrade");
+                        // Double quotes are turned into single quotes so the marker matches either
+                        // quoting style. The extracted value is appended to uploadHost, so the service
+                        // is expected to return a path, e.g. "/i/abc". If the marker is absent, the
+                        // link is just the bare host.
+                        returnString = uploadHost + GetStringBetween(returnString.Replace("\"", "'"), "'url':'", "'");
+                        if (newVersionRequired) returnString += "-upgrade";
+
+                        // open link in browser
+                        Uri link;
+                        // Only a link with the same scheme, host and port as uploadHost and no user
+                        // info is handed to the shell. Other response text is never launched.
+                        if (IsUploadHostLink(returnString, out link))
+                        {
+                            Process prc = new Process();
+                            prc.StartInfo.FileName = link.AbsoluteUri;
+                            prc.Start();
+                        }
                     }
                 }
+                catch (WebException ex)
+                {
+                    // No host, or an error status: report it and go on, so the temp image is deleted and screenshotForm reset.
+                    MessageBox.Show(ex.Message);
+                }
 
-                // delete temp image
+                // delete temp image, and the empty file GetTempFileName made
                 File.Delete(tempPath);
+                File.Delete(Path.ChangeExtension(tempPath, null));
             }
 
             screenshotForm.Dispose();

@@ -122,10 +122,11 @@ namespace EvviTor.Tests
                     WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", port);
                     System.Threading.Thread.Sleep(1000);
                     int ticks = 0;
-                    // A second tick finds Form1 still open when onForm did not close it: closing it ends the test.
-                    timer.Tick += (s, e) => { Form1 form = Field<Form1>(app, "screenshotForm"); if (ticks++ == 0) onForm(form); else if (form != null) form.Close(); };
+                    // A second tick finds Form1 or a message still open: closing them ends the test.
+                    timer.Tick += (s, e) => { if (ticks++ == 0) onForm(Field<Form1>(app, "screenshotForm")); else foreach (Form open in Application.OpenForms.Cast<Form>().Where(f => f != app).ToArray()) open.Close(); };
                     timer.Start();
                     Call(app, "TakeScreenshot");
+                    Assert.Null(Field<Form1>(app, "screenshotForm"));
                 }
                 catch (TargetInvocationException e) when (e.InnerException is Win32Exception)
                 {
@@ -155,6 +156,13 @@ namespace EvviTor.Tests
             {
                 Assert.Equal(clientSize, png.Size);
             }
+
+            // With the upload host down, the failure is reported and the next screenshot can start.
+            Assert.Empty(TakeScreenshot(form =>
+            {
+                WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", 1);
+                form.Controls.OfType<Button>().Single().PerformClick();
+            }));
         }
 
         [Fact]
