@@ -47,8 +47,7 @@ namespace MyTrayApp
                // Created owned and kept in a static field, so the name stays held for the life of
                // the process. If another instance created it since OpenExisting, this one exits.
                bool createdNew;
-               m = new Mutex(true, mutexName, out createdNew);
-               instanceMutex = m;
+               instanceMutex = new Mutex(true, mutexName, out createdNew);
                if (!createdNew) return true;
             }
 

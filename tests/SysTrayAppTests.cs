@@ -33,8 +33,7 @@ namespace EvviTor.Tests
 
         static object Call(object target, string name, params object[] args)
         {
-            Type type = typeof(SysTrayApp);
-            return type.GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance).Invoke(target, args);
+            return typeof(SysTrayApp).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance).Invoke(target, args);
         }
 
         static T Field<T>(SysTrayApp app, string name)
